@@ -593,9 +593,9 @@ public class GameScript : MonoBehaviour
             Levels[_currentFactoryLevel].Unlock();
             if (_currentFactoryLevel < Levels.Count - 1)
                 Levels[_currentFactoryLevel + 1].UnlockCostText.text = "$" + NextLevelUnlockCost.ToString();
-            // The fog keeps sitting just above the newest unlocked line: one spacing lower in y
+            // The fog keeps sitting just above the newest unlocked line: one spacing higher in y
             // and 5 deeper in z per line, matching the clone positions.
-            FogSprite.position = new Vector3(0, _nominalFogY - _currentFactoryLevel * _spacing, 2 + _currentFactoryLevel * 5);
+            FogSprite.position = new Vector3(0, _nominalFogY + _currentFactoryLevel * _spacing, 2 + _currentFactoryLevel * 5);
         }
     }
 
@@ -2007,8 +2007,8 @@ public class GameScript : MonoBehaviour
         if (save.saveTime < DateTime.UtcNow && save.doubleStart < DateTime.UtcNow && save.doubleStart < save.saveTime)
         {
             _MultiplyerStart = save.doubleStart;
-            AwayBonus(save.saveTime);
             _DoubleDuration = save.doubleDuration;
+            AwayBonus(save.saveTime);
             MultiplyerOn = DateTime.UtcNow < save.doubleStart.AddMinutes(save.doubleDuration);
         }
         else
@@ -2199,9 +2199,9 @@ public class GameScript : MonoBehaviour
                     scheduled = true;
                 }
             }
-            if (!scheduled && (HugeNumber)_currentXPLevel < NextLevelXpNeeded)
+            if (!scheduled && CurrentXP < NextLevelXpNeeded)
             {
-                var gap = NextLevelXpNeeded - (HugeNumber)_currentXPLevel;
+                var gap = NextLevelXpNeeded - CurrentXP;
                 var date = DateTime.Now;
                 HugeNumber current = (HugeNumber)0d;
                 int loopit = 24;
