@@ -317,7 +317,15 @@ public class HostScene
     /// </summary>
     public bool Tap(string method)
     {
-        return Click(Buttons(_game.gameObject).FirstOrDefault(b => IsLive(b) && Calls(b, method)));
+        return Click(Shown().SelectMany(Buttons).FirstOrDefault(b => IsLive(b) && Calls(b, method)));
+    }
+
+    /// <summary>
+    /// The scene's active roots, lines only while the camera sees them.
+    /// </summary>
+    IEnumerable<GameObject> Shown()
+    {
+        return SceneManager.GetActiveScene().GetRootGameObjects().Where(r => r.activeSelf && (r.GetComponent<LevelScript>()?.SeenByCamera ?? true));
     }
 
     /// <summary>
@@ -399,11 +407,10 @@ public class HostScene
     public string ScreenText()
     {
         var screen = new StringBuilder();
-        foreach (var root in SceneManager.GetActiveScene().GetRootGameObjects().Where(r => r.activeSelf))
+        foreach (var root in Shown())
         {
             var line = root.GetComponent<LevelScript>();
-            if (line == null || line.SeenByCamera)
-                Print(root.transform, line == null ? root.name : "Line " + _game.Levels.IndexOf(line), screen);
+            Print(root.transform, line == null ? root.name : "Line " + _game.Levels.IndexOf(line), screen);
         }
         return screen.ToString();
     }
