@@ -1,5 +1,4 @@
 using Assets;
-using DG.Tweening;
 using UnityEngine;
 using Xunit;
 

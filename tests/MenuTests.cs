@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using Assets;
 using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 
 public class MenuTests : Play

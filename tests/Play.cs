@@ -4,7 +4,6 @@ using System.Reflection;
 using Assets;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 
 /// <summary>

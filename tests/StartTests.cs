@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using Assets;
-using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
 

@@ -127,12 +127,9 @@ namespace UnityEngine
     {
         static readonly HashSet<(int, int)> _ignored = new HashSet<(int, int)>();
 
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
+        public static void IgnoreLayerCollision(int layer1, int layer2)
         {
-            if (ignore)
-                _ignored.Add((Math.Min(layer1, layer2), Math.Max(layer1, layer2)));
-            else
-                _ignored.Remove((Math.Min(layer1, layer2), Math.Max(layer1, layer2)));
+            _ignored.Add((Math.Min(layer1, layer2), Math.Max(layer1, layer2)));
         }
     }
 }
