@@ -17,6 +17,7 @@ public abstract class Play : IDisposable
     readonly StringWriter _log = new StringWriter();
     readonly StringWriter _errors = new StringWriter();
     readonly TextWriter _out = Console.Out;
+    readonly TextWriter _err = Console.Error;
     protected readonly string Data = Path.Combine(Path.GetTempPath(), "game-tests", Guid.NewGuid().ToString());
     protected HostScene Host;
 
@@ -113,7 +114,8 @@ public abstract class Play : IDisposable
     public void Dispose()
     {
         Console.SetOut(_out);
-        Console.SetError(_out);
+        Console.SetError(_err);
+        Directory.Delete(Data, true);
         Assert.Equal(string.Empty, _errors.ToString());
     }
 }
