@@ -78,10 +78,8 @@ public class MenuTests : Play
         Launch();
         Command("SetLevel 6");
         Command("SetBalance 1 6");
-        Run(0.1f);
-        Tap("UnlockNextLevel");
-        Run(0.1f);
-        Tap("UnlockNextLevel");
+        UnlockNext();
+        UnlockNext();
         Assert.Equal("Shall we tell you when your factory needs you?", Popup);
         Tap("SimpleBonusClick");
         Assert.False(Game.Settings.allowNotifications);
@@ -141,8 +139,7 @@ public class MenuTests : Play
         Tap("OpenVIPTerms");
         Command("SetLevel 1");
         Command("SetBalance 100");
-        Run(0.1f);
-        Tap("UnlockNextLevel");
+        UnlockNext();
 
         Assert.Contains("GameAnalytics design OpenSetting:panel-A", Log);
         Assert.Contains("GameAnalytics design OpenVIPPopupTerm:panel-A", Log);
@@ -204,8 +201,7 @@ public class MenuTests : Play
         Assert.Equal(3, counts[iOSHapticFeedback.iOSFeedbackType.SelectionChange]);
         Command("SetLevel 1");
         Command("SetBalance 100");
-        Run(0.1f);
-        Tap("UnlockNextLevel");
+        UnlockNext();
         Assert.Equal(1, counts[iOSHapticFeedback.iOSFeedbackType.ImpactLight]);
 
         Tap("OpenSetting");

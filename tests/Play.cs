@@ -71,6 +71,15 @@ public abstract class Play : IDisposable
         Run(0.01f);
     }
 
+    /// <summary>
+    /// Lets a frame show the next line's unlock button, then clicks it.
+    /// </summary>
+    protected void UnlockNext()
+    {
+        Run(0.1f);
+        Tap("UnlockNextLevel");
+    }
+
     protected void Command(string line)
     {
         Assert.True(Host.Execute("console " + line));

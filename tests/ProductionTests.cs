@@ -29,10 +29,8 @@ public class ProductionTests : Play
         Launch();
         Command("SetLevel 3");
         Command("SetBalance 1 6");
-        Run(0.1f);
-        Tap("UnlockNextLevel");
-        Run(0.1f);
-        Tap("UnlockNextLevel");
+        UnlockNext();
+        UnlockNext();
         Assert.Equal("Shall we tell you when your factory needs you?", Popup);
         Tap("SimpleBonusClick");
         Run(1);

@@ -46,8 +46,7 @@ public class StartTests : Play
         Command("SetBalance 500");
         Assert.True(Host.ClickLine(0, "NexSpeedLevel"));
         Command("SetLevel 1");
-        Run(0.1f);
-        Tap("UnlockNextLevel");
+        UnlockNext();
         Host.Execute("pause");
         // An hour away, with a x2 boost of 30 minutes that had 20 minutes left at the save.
         var save = Save;
@@ -97,8 +96,7 @@ public class StartTests : Play
 
         Command("SetLevel 1");
         Command("SetBalance 100");
-        Run(0.1f);
-        Tap("UnlockNextLevel");
+        UnlockNext();
 
         Assert.Equal(7, ConfigManager.Panel.unlockWithAdsNeeded);
     }
