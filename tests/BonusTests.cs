@@ -144,8 +144,16 @@ public class BonusTests : Play
     [Fact]
     public void VipGetsTheDailyFrenzyOnceADay()
     {
-        Launch(0);
-        StoreManager.Instance.GrantForTest(Vip);
+        Launch();
+        Tap("OpenSetting");
+        Tap("OpenVIPPopup");
+        var vip = RequestedProduct("BuyVIPMembership");
+        Tap("DoubleBonusClick");
+        Assert.False(Game.IsVIP);
+
+        StoreManager.Instance.GrantForTest(vip);
+        Tap("RestorePurchases");
+        Tap("DoubleBonusClick");
         Run(0.1f);
         Assert.True(Game.IsVIP);
         Assert.Equal("VIP", Game.PowerBonusText.text);

@@ -60,11 +60,11 @@ public class MenuTests : Play
         Launch();
         Tap("OpenSetting");
         Assert.Equal("$4.99", Game.SettingsRemoveAdsCost.text);
-        Tap("BuyNoAds");
+        var noAds = RequestedProduct("BuyNoAds");
         Assert.Equal("The payment was declined.", Popup);
         Tap("DoubleBonusClick");
 
-        StoreManager.Instance.GrantForTest(NoAdsProduct);
+        StoreManager.Instance.GrantForTest(noAds);
         Tap("OpenSetting");
         Tap("BuyNoAds");
         Assert.True(Game.NoAds);

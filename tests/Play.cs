@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using Assets;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
@@ -12,8 +13,6 @@ using Xunit;
 /// </summary>
 public abstract class Play : IDisposable
 {
-    protected const string Vip = "com.gpg.emojicraftandroid.weeklyvipsubscription";
-    protected const string NoAdsProduct = "com.gpp.emojicraft.remove.ads";
     readonly StringWriter _log = new StringWriter();
     readonly StringWriter _errors = new StringWriter();
     readonly TextWriter _out = Console.Out;
@@ -88,6 +87,17 @@ public abstract class Play : IDisposable
     protected void Tap(string method)
     {
         Assert.True(Host.Tap(method), "no active button for " + method);
+    }
+
+    /// <summary>
+    /// Clicks the button of a purchase and returns the product id that the game asked the store for.
+    /// </summary>
+    protected string RequestedProduct(string method)
+    {
+        Tap(method);
+        var requests = Regex.Matches(Log, @"^Purchase (\S+)", RegexOptions.Multiline);
+        Assert.NotEmpty(requests);
+        return requests[requests.Count - 1].Groups[1].Value;
     }
 
     protected static double Balance
