@@ -633,9 +633,9 @@ public class GameScript : MonoBehaviour
 
                     SaveGame();
                     UpdatePushNotifs();
+                    LogAppEvent("UnlockedLine", "Progression", null, new Dictionary<string, object>() { { "line", _currentFactoryLevel } }, true);
                 }
             }
-            LogAppEvent("UnlockedLine", "Progression", null, new Dictionary<string, object>() { { "line", _currentFactoryLevel } }, true);
             RefreshUnlockWithAds();
         }
     }
@@ -879,7 +879,7 @@ public class GameScript : MonoBehaviour
                 }
                 else if (newCamY > maxScroll)
                 {
-                    newCamY = Mathf.Min(maxScroll, newCamY - dt * -newCamY * 10);
+                    newCamY = Mathf.Max(maxScroll, newCamY - dt * (newCamY - maxScroll) * 10);
                     _prevCamVelocity = 0;
                 }
                 newCamY = Mathf.Clamp(newCamY, -2.5f, maxScroll + 2.5f);
@@ -1331,7 +1331,7 @@ public class GameScript : MonoBehaviour
             {
                 nl.ButtonUnlockWithAds.color = new Color(0.2f, 0.2f, 0.2f);
                 nl.ButtonUnlockWithAds.material = null;
-                nl.ButtonUnlockWithAds.GetComponent<EventTrigger>().enabled = true;
+                nl.ButtonUnlockWithAds.GetComponent<EventTrigger>().enabled = false;
             }
             // Shows progress toward the ad unlock, such as 1/3.
             nl.UnlockWithAdsCostText.text = _unlockWithAdsCount + "/" + ConfigManager.Instance.PanelConfig.unlockWithAdsNeeded;
@@ -1931,7 +1931,7 @@ public class GameScript : MonoBehaviour
 
         if ((DateTime.UtcNow - save.settings.installTime).TotalSeconds < 10)
         {
-            save.settings.installTime.AddDays(-10);
+            save.settings.installTime = save.settings.installTime.AddDays(-10);
         }
 
         // Lines are unlocked one by one before loading their data, which also rebuilds the fog
