@@ -336,8 +336,8 @@ public class GameScript : MonoBehaviour
         }
 
         int unlockLevel = 0;
-        var startGains = new HugeSequence((HugeNumber)(double)ConfigManager.Panel.lineGainStart, (HugeNumber)(double)ConfigManager.Panel.lineGainMul, (HugeNumber)0d, (HugeNumber)0d);
-        var startCosts = new HugeSequence((HugeNumber)(double)ConfigManager.Panel.lineUpgradeCostStart, (HugeNumber)(double)ConfigManager.Panel.lineUpgradeCostMul, (HugeNumber)0d, (HugeNumber)0d);
+        var startGains = new HugeSequence((HugeNumber)ConfigManager.Panel.lineGainStart, (HugeNumber)ConfigManager.Panel.lineGainMul, (HugeNumber)0d, (HugeNumber)0d);
+        var startCosts = new HugeSequence((HugeNumber)ConfigManager.Panel.lineUpgradeCostStart, (HugeNumber)ConfigManager.Panel.lineUpgradeCostMul, (HugeNumber)0d, (HugeNumber)0d);
 
         // Layers 5 to 28 ignore each other pairwise, while each layer still collides with itself.
         // This keeps items on one line from hitting items on another once each line is put on its
@@ -389,7 +389,7 @@ public class GameScript : MonoBehaviour
             // 10… The label shows this value plus one, because levels are displayed 1-based.
             unlockLevel += Mathf.FloorToInt(Mathf.Pow(i, ConfigManager.Panel.LevelPerLinesPower) * ConfigManager.Panel.LevelPerLinesMul + 1);
             // Machine types cycle through lineMachines when there are more lines than entries.
-            Levels[i].SetProcessor(lineMachines[(i) % lineMachines.Length]);
+            Levels[i].SetProcessor(lineMachines[i % lineMachines.Length]);
             Levels[i].SetLayer(i);
             startGains.Next();
             startCosts.Next();
@@ -426,7 +426,7 @@ public class GameScript : MonoBehaviour
     void UpdateUnlockCost()
     {
         if (_currentFactoryLevel >= 0 && _currentFactoryLevel < ConfigManager.Panel.unlockLineCost.Length)
-            NextLevelUnlockCost = (HugeNumber)(double)ConfigManager.Panel.unlockLineCost[_currentFactoryLevel];
+            NextLevelUnlockCost = (HugeNumber)ConfigManager.Panel.unlockLineCost[_currentFactoryLevel];
         else
         {
             // The derived cost sums the nominal throughput of every unlocked line. Each line is
@@ -454,7 +454,7 @@ public class GameScript : MonoBehaviour
     void UpdateLevelXPNeeded()
     {
         if (_currentXPLevel < ConfigManager.Panel.xpToLevelUp.Length)
-            NextLevelXpNeeded = (HugeNumber)(double)ConfigManager.Panel.xpToLevelUp[_currentXPLevel];
+            NextLevelXpNeeded = (HugeNumber)ConfigManager.Panel.xpToLevelUp[_currentXPLevel];
         else
         {
             // Finds the highest line (at least line 1) whose unlock level has been reached. The XP
@@ -1745,7 +1745,7 @@ public class GameScript : MonoBehaviour
         BonusButtonFill.DOKill();
         BonusButtonFill.fillAmount = 1;
         // The button empties over 10 real seconds and hides itself if it is not tapped.
-        var tween = BonusButtonFill.DOFillAmount(0, 10).SetEase(Ease.Linear).SetUpdate(true).OnComplete(() =>
+        BonusButtonFill.DOFillAmount(0, 10).SetEase(Ease.Linear).SetUpdate(true).OnComplete(() =>
         {
             BonusButton.gameObject.SetActive(false);
         });
@@ -1837,14 +1837,14 @@ public class GameScript : MonoBehaviour
                 }
                 else
                     multiplier = 2;
-                ShowBonus(msg, "+$" + gain.ToString(), "+$" + (gain * (HugeNumber)(double)multiplier).ToString(), AwayBonusPicto[imageIdx], (dblBonus) =>
+                ShowBonus(msg, "+$" + gain.ToString(), "+$" + (gain * (HugeNumber)multiplier).ToString(), AwayBonusPicto[imageIdx], (dblBonus) =>
                 {
                     if (dblBonus)
                     {
                         if (!NoAds)
                             LogAppEvent("Away_double_shown", "Bonus");
-                        CurrentBalance += gain * (HugeNumber)(double)multiplier;
-                        CurrentXP += gain * (HugeNumber)(double)multiplier;
+                        CurrentBalance += gain * (HugeNumber)multiplier;
+                        CurrentXP += gain * (HugeNumber)multiplier;
                     }
                     else
                     {
@@ -2297,7 +2297,7 @@ public class GameScript : MonoBehaviour
     {
         var zone = PreciseLocale.GetRegion();
         // Region codes are matched exactly. Both UK and GB are listed, so either form matches.
-        return Array.IndexOf<string>(gdpr_zones, zone) >= 0;
+        return Array.IndexOf(gdpr_zones, zone) >= 0;
     }
 
     public void GiveConsent()
