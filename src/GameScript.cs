@@ -1020,10 +1020,10 @@ public class GameScript : MonoBehaviour
         }
 
         // Ad availability is polled once a second rather than every frame.
-        if (DateTime.UtcNow > _lastAdCheck2.AddSeconds(1))
+        if (DateTime.UtcNow > _lastUnlockAdsCheck.AddSeconds(1))
         {
             RefreshUnlockWithAds();
-            _lastAdCheck2 = DateTime.UtcNow;
+            _lastUnlockAdsCheck = DateTime.UtcNow;
         }
 
         // While a bonus popup is open, its buttons are refreshed every half second, so they light
@@ -1203,13 +1203,13 @@ public class GameScript : MonoBehaviour
                 MultiplyerBonusStatus.gameObject.SetActive(true);
                 MultiplyerBonusFill.fillAmount = (float)((doubleBonusDuration - span.TotalMinutes) / doubleBonusDuration);
 
-                var xx = _MultiplyerStart.AddMinutes(doubleBonusDuration) - now;
+                var remaining = _MultiplyerStart.AddMinutes(doubleBonusDuration) - now;
                 // Hours are shown only when the remaining time is an hour or more. For example, 75
                 // min 5 s shows as 1:15:05.
-                if (xx.Hours > 0)
-                    MultiplyerBonusText.text = xx.Hours.ToString() + ":" + xx.Minutes.ToString("D2") + ":" + xx.Seconds.ToString("D2");
+                if (remaining.Hours > 0)
+                    MultiplyerBonusText.text = remaining.Hours.ToString() + ":" + remaining.Minutes.ToString("D2") + ":" + remaining.Seconds.ToString("D2");
                 else
-                    MultiplyerBonusText.text = xx.Minutes.ToString("D2") + ":" + xx.Seconds.ToString("D2");
+                    MultiplyerBonusText.text = remaining.Minutes.ToString("D2") + ":" + remaining.Seconds.ToString("D2");
             }
         }
 
@@ -1232,11 +1232,11 @@ public class GameScript : MonoBehaviour
                 EventBonusStatus.gameObject.SetActive(true);
                 EventBonusFill.fillAmount = (float)((eventDuration - span.TotalMinutes) / eventDuration);
 
-                var xx = _EventStart.AddMinutes(eventDuration) - now;
-                if (xx.Hours > 0)
-                    EventBonusText.text = xx.Hours.ToString() + ":" + xx.Minutes.ToString("D2") + ":" + xx.Seconds.ToString("D2");
+                var remaining = _EventStart.AddMinutes(eventDuration) - now;
+                if (remaining.Hours > 0)
+                    EventBonusText.text = remaining.Hours.ToString() + ":" + remaining.Minutes.ToString("D2") + ":" + remaining.Seconds.ToString("D2");
                 else
-                    EventBonusText.text = xx.Minutes.ToString("D2") + ":" + xx.Seconds.ToString("D2");
+                    EventBonusText.text = remaining.Minutes.ToString("D2") + ":" + remaining.Seconds.ToString("D2");
             }
         }
 
@@ -1354,9 +1354,9 @@ public class GameScript : MonoBehaviour
                     line.LastUpgradeWithAds = DateTime.UtcNow;
 
                 var elapsed = (DateTime.UtcNow - line.LastUpgradeWithAds);
-                double dt = elapsed.TotalMinutes;
+                double elapsedMinutes = elapsed.TotalMinutes;
                 bool clickable = false;
-                if (dt < ConfigManager.Panel.upgradeWithAdsCooldown)
+                if (elapsedMinutes < ConfigManager.Panel.upgradeWithAdsCooldown)
                 {
                     // The remaining cooldown is shown as m:ss. With a 5-minute cooldown and 70 s
                     // elapsed, 230 s remain, shown as 3:50.
@@ -1752,7 +1752,7 @@ public class GameScript : MonoBehaviour
     }
 
     DateTime _lastAdCheck;
-    DateTime _lastAdCheck2;
+    DateTime _lastUnlockAdsCheck;
     public UnityEngine.UI.HorizontalLayoutGroup BottomButtonsLayout;
     bool _inFreeFill;
     bool _inFrenzy;

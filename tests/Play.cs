@@ -66,7 +66,7 @@ public abstract class Play : IDisposable
     protected void Poll()
     {
         SetField(Game, "_lastAdCheck", default(DateTime));
-        SetField(Game, "_lastAdCheck2", default(DateTime));
+        SetField(Game, "_lastUnlockAdsCheck", default(DateTime));
         Run(0.01f);
     }
 
